@@ -51,8 +51,8 @@ bool loadingProperties = false;
 
 String filename = "";   //file for local settings
 String PathToRAVData = "";                  //Location of local settings
-String PathToSAFData = @"c:\RAVcomponents\xmlfiles";  //Location of SAF file (default)
-String currProfile = @"\CurrProf.XML";  //name of the local settings file
+String PathToSAFData = Path.DirectorySeparatorChar == '\\' ? @"c:\RAVcomponents\xmlfiles" : "/RAVcomponents/xmlfiles";  //Location of SAF file (default)
+String currProfile = Path.DirectorySeparatorChar + "CurrProf.XML";  //name of the local settings file
 String XMLFile = "";                    //Local settings file (path\name)
 String WSURL = "";
 
@@ -194,7 +194,7 @@ public void RAV(String inPackageID)
             //... and next, check and log whether this is any different from our present ClientStatus in the local profile
             //For Web Service problems:
             SOAPdata.LastErrorMessage = ex.Message.ToString();
-            if (SOAPdata.LastErrorMessage.Substring(0, 17) == "Unable to connect")
+            if (ex is System.Net.WebException && ((System.Net.WebException)ex).Status == System.Net.WebExceptionStatus.ConnectFailure)
             {
                 if (SOAPdata.NoRunsUsed == 0)
                 { SOAPdata.ClientStatus = 7; }  //FATAL problem since this is a first-time install
@@ -360,7 +360,7 @@ bool getPropertyID()
 {
     LastErrorMessage = "";
 
-    XMLFile = PathToSAFData + @"\RAVSAF-" + PackageID.Trim() + ".XML";
+    XMLFile = PathToSAFData + Path.DirectorySeparatorChar + "RAVSAF-" + PackageID.Trim() + ".XML";
     if (!File.Exists(XMLFile))
     {
        PropertyID = 0;
@@ -373,7 +373,7 @@ bool getPropertyID()
         //Temporary filename @ tmpFile
         bool tryloop = true;
         DateTime endLimit = DateTime.Now;
-        String tmpFile = PathToSAFData + @"\RAVSAF-" + PackageID.Trim() + ".DEC";
+        String tmpFile = PathToSAFData + Path.DirectorySeparatorChar + "RAVSAF-" + PackageID.Trim() + ".DEC";
         while (!File.Exists(tmpFile) & tryloop == true)
         {
             try
@@ -566,7 +566,7 @@ public int deleteLocalConfig(String PackageID)
 {
     checkRAVDESKTOPCOM();
 
-    XMLFile = PathToRAVData + @"\" + PackageID.Trim() + currProfile;
+    XMLFile = PathToRAVData + Path.DirectorySeparatorChar + PackageID.Trim() + currProfile;
     if (!File.Exists(XMLFile)) { return 0; }
     try
     { File.Delete(XMLFile); }
@@ -730,10 +730,10 @@ public int deleteLocalConfig(String PackageID)
 public void RAVSaveSettings()    //This is the main sub for this engine and writes the data to the local profile
 {
 
-    XMLFile = PathToRAVData + @"\" + PackageID.Trim() + currProfile;
+    XMLFile = PathToRAVData + Path.DirectorySeparatorChar + PackageID.Trim() + currProfile;
 
-    if (!Directory.Exists(PathToRAVData + @"\" + PackageID.Trim()))
-    { Directory.CreateDirectory(PathToRAVData + @"\" + PackageID.Trim()); }
+    if (!Directory.Exists(PathToRAVData + Path.DirectorySeparatorChar + PackageID.Trim()))
+    { Directory.CreateDirectory(PathToRAVData + Path.DirectorySeparatorChar + PackageID.Trim()); }
 
     XmlWriterSettings mySettings = new XmlWriterSettings();
     mySettings.Indent = true;
@@ -915,7 +915,7 @@ void initializeSOAPdata(ref RAVDesktop.RAVWS.datablock SOAPdata)
         if (File.Exists(XMLFile))
         {
             PathToRAVData = Directory.GetParent(XMLFile).ToString(); //Missing path, define it.
-            filename = PathToRAVData + @"\" + PackageID.Trim() + currProfile;
+            filename = PathToRAVData + Path.DirectorySeparatorChar + PackageID.Trim() + currProfile;
 
             if (File.Exists(filename))
             {
