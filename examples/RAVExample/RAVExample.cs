@@ -42,7 +42,7 @@ namespace RAVDesktop
         {
             String clsid = typeof(RAVDesk).GUID.ToString("B").ToUpper();
             Registry.ClassesRoot.CreateSubKey(@"RAVDesk.RAVDesk.1\CLSID").SetValue("", clsid);
-            Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid + @"\InprocServer32").SetValue("codebase", "file:///" + typeof(RAVDesk).Assembly.Location);
+            Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid + @"\InprocServer32").SetValue("codebase", "file:///" + new Uri(typeof(RAVDesk).Assembly.CodeBase).LocalPath);
         }
     }
 }
