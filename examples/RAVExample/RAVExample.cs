@@ -9,6 +9,8 @@ namespace RAVDesktop
 {
     public class RAVExample
     {
+        public static String safFolder = Path.DirectorySeparatorChar == '\\' ? @"c:\RAVcomponents\xmlfiles" : "/RAVcomponents/xmlfiles";
+
         static void Main(String[] args)
         {
             if (args.Length > 1) { installSAF(args[0], 1, args[1]); }
@@ -26,12 +28,11 @@ namespace RAVDesktop
         //SUB: Installs the package's encrypted SAF in the folder where getPropertyID reads it.
         public static void installSAF(String packageID, int propertyID, String webServiceURL)
         {
-            String folder = Path.DirectorySeparatorChar == '\\' ? @"c:\RAVcomponents\xmlfiles" : "/RAVcomponents/xmlfiles";
             String plain = Path.GetTempFileName();
             File.WriteAllText(plain, "<RAVSAF>\n  <PropertyID>" + propertyID + "</PropertyID>\n  <PropertyName>" + packageID +
                 " site</PropertyName>\n  <WebServiceURL>" + webServiceURL + "</WebServiceURL>\n</RAVSAF>\n");
-            Directory.CreateDirectory(folder);
-            String saf = Path.Combine(folder, "RAVSAF-" + packageID + ".XML");
+            Directory.CreateDirectory(safFolder);
+            String saf = Path.Combine(safFolder, "RAVSAF-" + packageID + ".XML");
             File.Delete(saf);
             RAVDesk.Encrypt(plain, saf, "ENCRYPTION_PASSWORD_PLACEHOLDER");
             File.Delete(plain);

@@ -51,7 +51,7 @@ namespace RAVDesktop
         //Installs the package's SAF pointing at the URL (none when null) and removes its local profile
         static String newPackage(String packageID, String url)
         {
-            File.Delete(Path.Combine(Path.DirectorySeparatorChar == '\\' ? @"c:\RAVcomponents\xmlfiles" : "/RAVcomponents/xmlfiles", "RAVSAF-" + packageID + ".XML"));
+            File.Delete(Path.Combine(RAVExample.safFolder, "RAVSAF-" + packageID + ".XML"));
             if (url != null) { RAVExample.installSAF(packageID, 7, url); }
             String profile = Path.Combine(ravFolder, packageID, "CurrProf.XML");
             File.Delete(profile);
