@@ -848,17 +848,17 @@ void initializeSOAPdata(ref RAVDesktop.RAVWS.datablock SOAPdata)
     //Description: Will log to the event viewer
     void logit(String logMessage, int logMsgNumber)
     {
-        String stringfg = "GARROZO RAV Desktop";
+        String sourceName = "GARROZO RAV Desktop";
         
-        String stringlg = "Application";
+        String logName = "Application";
 
-        if (!EventLog.SourceExists(stringfg))
+        if (!EventLog.SourceExists(sourceName))
         {
-            EventLog.CreateEventSource(stringfg, stringlg);
+            EventLog.CreateEventSource(sourceName, logName);
         }
 
         //That should be enough to write to the event log with write permissions from console app
-        EventLog.WriteEntry(stringfg, logMessage, EventLogEntryType.Warning, logMsgNumber);
+        EventLog.WriteEntry(sourceName, logMessage, EventLogEntryType.Warning, logMsgNumber);
     }
 
 
