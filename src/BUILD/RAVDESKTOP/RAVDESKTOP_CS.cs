@@ -979,7 +979,7 @@ void initializeSOAPdata(ref RAVDesktop.RAVWS.datablock SOAPdata)
             System.Security.Cryptography.Rijndael rnd = System.Security.Cryptography.Rijndael.Create();
             rnd.Key = pdb.GetBytes(32);
             rnd.IV = pdb.GetBytes(16);
-        System.Security.Cryptography.CryptoStream decStream = new System.Security.Cryptography.CryptoStream(fsOut, rnd.CreateEncryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
+        System.Security.Cryptography.CryptoStream encStream = new System.Security.Cryptography.CryptoStream(fsOut, rnd.CreateEncryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
 
             int bufferLen = 4096;
             byte[] buffer = new byte[bufferLen];
@@ -987,10 +987,10 @@ void initializeSOAPdata(ref RAVDesktop.RAVWS.datablock SOAPdata)
         do
         {
             bytesRead = fsIn.Read(buffer, 0, bufferLen);
-            decStream.Write(buffer, 0, bytesRead);
+            encStream.Write(buffer, 0, bytesRead);
         } while (bytesRead != 0);
 
-        decStream.Close();
+        encStream.Close();
         fsIn.Close();
 
     }
