@@ -476,7 +476,7 @@ int checkRAVDESKTOPCOM()
     { return 1; }
 
     rk = Registry.ClassesRoot;
-    rk = rk.OpenSubKey(@"CLSID\" + codepath.ToString().Trim() + @"\InprocServer32", false);
+    rk = rk.OpenSubKey(@"CLSID\" + codepath.Trim() + @"\InprocServer32", false);
     XMLFile = rk.GetValue("codebase").ToString();
     XMLFile = XMLFile.Substring(8, XMLFile.Length - 8);
     if (!File.Exists(XMLFile)) { return 2; }    //exists in Registry but RAVDESKTOP is missing
@@ -737,7 +737,7 @@ public void RAVSaveSettings()    //This is the main sub for this engine and writ
 
     XmlWriterSettings mySettings = new XmlWriterSettings();
     mySettings.Indent = true;
-    mySettings.IndentChars = ("    ");
+    mySettings.IndentChars = "    ";
     using (XmlWriter mywriter = XmlWriter.Create(XMLFile, mySettings))
     {
         mywriter.WriteStartElement("RAVsettings");
